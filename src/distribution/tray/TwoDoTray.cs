@@ -65,9 +65,13 @@ internal class TwoDoTray : ApplicationContext {
                     graphics.DrawLines(pen, new PointF[] { new PointF(size * 0.27f, size * 0.51f), new PointF(size * 0.44f, size * 0.67f), new PointF(size * 0.74f, size * 0.34f) });
                 }
             }
-            using (MemoryStream png = new MemoryStream()) {
-                bitmap.Save(png, ImageFormat.Png);
-                byte[] image = png.ToArray();
+            using (MemoryStream dib = new MemoryStream()) {
+                using (BinaryWriter writer = new BinaryWriter(dib, Encoding.UTF8, true)) {
+                    writer.Write(40); writer.Write(size); writer.Write(size * 2); writer.Write((short)1); writer.Write((short)32); writer.Write(0); writer.Write(size * size * 4); writer.Write(0L); writer.Write(0L);
+                    for (int y = size - 1; y >= 0; y--) for (int x = 0; x < size; x++) writer.Write(bitmap.GetPixel(x, y).ToArgb());
+                    writer.Write(new byte[size * ((size + 31) / 32 * 4)]);
+                }
+                byte[] image = dib.ToArray();
                 using (MemoryStream iconFile = new MemoryStream()) {
                     using (BinaryWriter writer = new BinaryWriter(iconFile, Encoding.UTF8, true)) {
                         writer.Write((short)0); writer.Write((short)1); writer.Write((short)1);
