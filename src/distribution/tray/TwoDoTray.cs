@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -55,13 +55,13 @@ internal class TwoDoTray : ApplicationContext {
     public static Icon MakeIcon(bool running, int size) {
         using (Bitmap bitmap = new Bitmap(size, size)) {
             using (Graphics graphics = Graphics.FromImage(bitmap)) {
-                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 graphics.Clear(Color.Transparent);
                 using (SolidBrush brush = new SolidBrush(running ? Color.FromArgb(65, 105, 225) : Color.FromArgb(105, 105, 105))) graphics.FillEllipse(brush, 1, 1, size - 2, size - 2);
                 using (Pen pen = new Pen(Color.White, size * 0.105f)) {
-                    pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                    pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-                    pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round;
+                    pen.StartCap = LineCap.Round;
+                    pen.EndCap = LineCap.Round;
+                    pen.LineJoin = LineJoin.Round;
                     graphics.DrawLines(pen, new PointF[] { new PointF(size * 0.27f, size * 0.51f), new PointF(size * 0.44f, size * 0.67f), new PointF(size * 0.74f, size * 0.34f) });
                 }
             }
